@@ -52,7 +52,7 @@ namespace Torvano.Master
       private long m_BytesReceived = 0;
 
 		  private bool m_Started = false;
-		  private IProtocol m_Protocol = new MasterSlave.Protocols.Proto_Dummy();
+		  private IProtocol m_Protocol = ProtocolFactory.GetProtocol();
 
       private int m_SendBuffThreshold = SEND_MAX_BUFFSPACE;
 
@@ -62,7 +62,7 @@ namespace Torvano.Master
       private uint m_MagicNumber2 = PROTO_MAGIC2;
 
       private bool m_ThrotteEnabled = false;
-      private string m_Group = "Default";
+      private string m_Group = MasterSlaveFactory.DEFAULT_GROUP;
 
       private int m_MinWorkers = MIN_WORKERS;
       private int m_MaxWorkers = MAX_WORKERS;
@@ -1003,7 +1003,7 @@ namespace Torvano.Master
 				if (agentGroup != m_Group)
 				{
 					valid = false;
-					nodeId.Result = (uint)ErrorCode.ERR_INVALIDGROUP;
+					nodeId.Result = (uint)ErrorCode.ERR_WRONGGROUP;
 					handshake.Valid = false;
                     if (ClientRejected != null)
                     {
@@ -1551,7 +1551,7 @@ namespace Torvano.Master
 
 			switch (cmndMsg)
 			{
-				case (byte)MsgType.MSG_POST:
+				case (byte)MsgType.NODEMSG_DATA_REQUEST:
 					{
                         byte[] reply = null;
                         MessageReceivedHandler synBuddy = null;
@@ -1672,7 +1672,7 @@ namespace Torvano.Master
                         }
 					}
 					break;
-				case (byte)MsgType.MSG_REPLY:
+				case (byte)MsgType.NODEMSG_DATA_RESPONSE:
 					{
                         MsgID msgID = new MsgID();
                         msgID.Unique.MsgSeq = msg.ID.Unique.MsgSeq;
@@ -1718,10 +1718,14 @@ namespace Torvano.Master
 					        {
                                 context.AsyncCallback(context.Sender, context.TransportId, (int)msg.ID.UserMsg, msg.Data, ErrorCode.ERR_OK);
 					        }
+					        else if (ResponseReceived != null)
+					        {
+                                ResponseReceived(context.Sender, context.TransportId, (int)result.msgID.UserMsg, result.Data, ErrorCode.ERR_OK);
+					        }
 				        }
 					}
 					break;
-				case (byte)MsgType.MSG_FILE2:
+				case (byte)MsgType.NODEMSG_FILE_BEGIN_REQUEST:
 					{
 						// FILE_START
 						BeginFileStartHandler handler = BeginFileStart;
@@ -1815,7 +1819,7 @@ namespace Torvano.Master
 						}
 					}
 					break;
-				case (byte)MsgType.MSG_FILE:
+				case (byte)MsgType.NODEMSG_FILE_PROGRESS_REQUEST:
 					{
 						// FILE_PROGRESS
 						BeginFileProgressHandler handler = BeginFileProgress;
@@ -1909,7 +1913,7 @@ namespace Torvano.Master
 						}
 					}
 					break;
-				case (byte)MsgType.MSG_FILE3:
+				case (byte)MsgType.NODEMSG_FILE_END_REQUEST:
 					{
 						// FILE_END
 						BeginFileEndHandler handler = BeginFileEnd;
@@ -2172,7 +2176,7 @@ namespace Torvano.Master
                     {
                         if (BeginFileProgress != null)
                         {
-                            BeginFileProgress(null, fileContext.TransportID, fileContext.FileID, 0, 0, null, Slave.Structs.ErrorCode.ERR_TIMEOUT);
+                            BeginFileProgress(null, fileContext.TransportID, fileContext.FileID, 0, 0, null, ErrorCode.ERR_TIMEOUT);
                         }
                     }
                 }
@@ -2564,7 +2568,7 @@ namespace Torvano.Master
 
         public ErrorCode SendMsgAsync(object sender, int transportId, int msg, byte[] data, int timeout, ResponseReceivedHandler asyncCallback, ref MsgID pmsgID)
         {
-            return SendMsgAsync(sender, MsgType.MSG_POST, transportId, msg, data, timeout, asyncCallback, ref pmsgID);
+            return SendMsgAsync(sender, MsgType.NODEMSG_DATA_REQUEST, transportId, msg, data, timeout, asyncCallback, ref pmsgID);
         }
 
         public ErrorCode SendMsgAsync(object sender, MsgType msgType, int transportId, int msg, byte[] data, int timeout, ResponseReceivedHandler asyncCallback, ref MsgID pmsgID)
@@ -2592,7 +2596,7 @@ namespace Torvano.Master
 
             uint msgSeq = (uint)NextMsgSeq();
 
-			byte[] buf = m_Protocol.ComposeMessage((byte)MsgType.MSG_POST, msg, data, client.GetOptions(), timeout, (ushort)transportId, (uint)msgSeq);
+			byte[] buf = m_Protocol.ComposeMessage((byte)MsgType.NODEMSG_DATA_REQUEST, msg, data, client.GetOptions(), timeout, (ushort)transportId, (uint)msgSeq);
 
             MsgID msgId = new MsgID();
             msgId.UserMsg = (uint)msg;
@@ -2857,7 +2861,7 @@ namespace Torvano.Master
                 return ErrorCode.ERR_INVALIDARG;
             }
 
-            return PostMsg(msgId, data, MsgType.MSG_REPLY, c.GetOptions());
+            return PostMsg(msgId, data, MsgType.NODEMSG_DATA_RESPONSE, c.GetOptions());
         }
 
         public ErrorCode BroadcastMsg(int userMsg, byte[] data)
@@ -2873,7 +2877,7 @@ namespace Torvano.Master
             {
                 foreach (int transportId in keys)
                 {
-                    PostMsg(transportId, userMsg, data, MsgType.MSG_BROADCAST);
+                    PostMsg(transportId, userMsg, data, MsgType.NODEMSG_DATA_MESSAGE);
                 }
             }
             return ErrorCode.ERR_OK;
@@ -2881,7 +2885,7 @@ namespace Torvano.Master
 
         public ErrorCode PostMsg(int transportId, int userMsg, byte[] data)
         {
-            return PostMsg(transportId, userMsg, data, MsgType.MSG_BROADCAST);
+            return PostMsg(transportId, userMsg, data, MsgType.NODEMSG_DATA_MESSAGE);
         }
 
         public ErrorCode PostMsg(int transportId, int userMsg, byte[] data, MsgType msgType)

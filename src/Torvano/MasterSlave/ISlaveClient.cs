@@ -1,7 +1,6 @@
 using System;
 using Slave.Structs;
 using Torvano.Slave;
-using TaskPool;
 
 namespace Torvano.MasterSlave
 {
@@ -81,13 +80,13 @@ namespace Torvano.MasterSlave
         /// to it.
         /// </summary>
         ErrorCode SendMsgAsync(object sender, int msg, byte[] data, int timeout,
-            MessageReceivedHandler asyncCallback, ref MsgID pmsgID);
+            TaskPool.MessageReceivedHandler asyncCallback, ref MsgID pmsgID);
 
         ErrorCode SendMsgAsync(object sender, int msg, byte[] data, ref MsgID pmsgID);
 
         ErrorCode SendMsgAsync(object sender, int msg, byte[] data, int timeout, ref MsgID pmsgID);
 
-        ErrorCode SendMsgAsync(object sender, int msg, byte[] data, MessageReceivedHandler asyncCallback,
+        ErrorCode SendMsgAsync(object sender, int msg, byte[] data, TaskPool.MessageReceivedHandler asyncCallback,
             ref MsgID pmsgID);
 
         /// <summary>

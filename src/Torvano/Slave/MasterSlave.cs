@@ -1,6 +1,3 @@
-using TORRETO.Net.TCPUDP;
-using TORRETO.Utility;
-using zlib;
 
 namespace Torvano.Slave
 {

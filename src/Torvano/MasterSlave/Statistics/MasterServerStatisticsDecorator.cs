@@ -188,7 +188,7 @@ namespace Torvano.MasterSlave.Statistics
             // Counts only after a successful broadcast. The total assumes one copy per connected
             // client, so a 100-byte payload with 5 clients adds 500. NumClients is read after the
             // broadcast returns.
-            if (result == ErrorCode.Success)
+            if (result == ErrorCode.ERR_OK)
                 m_StatisticsCounter.AddSentBytes(data.Length * m_MasterServer.NumClients);
             return result;
         }
@@ -319,9 +319,9 @@ namespace Torvano.MasterSlave.Statistics
 
         public ErrorCode PostMsg(int transportId, int userMsg, byte[] data)
         {
-            // Forwards with MsgType.Request, so the byte counting happens once, in the overload
-            // below.
-            return PostMsg(transportId, userMsg, data, MsgType.Request);
+            // Forwards with MsgType.NODEMSG_DATA_MESSAGE, the one-way type the inner master's
+            // PostMsg sends, so the byte counting happens once, in the overload below.
+            return PostMsg(transportId, userMsg, data, MsgType.NODEMSG_DATA_MESSAGE);
         }
 
         public ErrorCode PostMsg(int transportId, int userMsg, byte[] data, MsgType msgType)
@@ -329,7 +329,7 @@ namespace Torvano.MasterSlave.Statistics
             ErrorCode result = m_MasterServer.PostMsg(transportId, userMsg, data, msgType);
             // Unlike SendMsg and SendMsgAsync, PostMsg counts its payload only when the inner
             // server reports success.
-            if (result == ErrorCode.Success)
+            if (result == ErrorCode.ERR_OK)
                 m_StatisticsCounter.AddSentBytes(data.Length);
             return result;
         }

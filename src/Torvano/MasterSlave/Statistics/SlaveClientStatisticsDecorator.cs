@@ -1,7 +1,7 @@
 using System;
 using Slave.Structs;
 using Torvano.Slave;
-using TaskPool = Torvano.Slave.TaskPool;
+using TaskPool = Torvano.MasterSlave.TaskPool;
 
 namespace Torvano.MasterSlave.Statistics
 {
@@ -183,36 +183,36 @@ namespace Torvano.MasterSlave.Statistics
         /// Outgoing bytes are counted before the call, so they are recorded even when the send
         /// fails; a null reply adds 0 received bytes.
         /// </summary>
-        public byte[] SendMsg(int msg, byte[] data, int timeout, out ErrorCode result)
+        public byte[] SendMsg(int msg, byte[] data, int timeout, ref ErrorCode result)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
-            byte[] returnedData = m_SlaveClient.SendMsg(msg, data, timeout, out result);
+            byte[] returnedData = m_SlaveClient.SendMsg(msg, data, timeout, ref result);
             m_StatisticsCounter.AddRecivedBytes(returnedData != null ? returnedData.Length : 0);
             return returnedData;
 
 
         }
 
-        public byte[] SendMsg(int msg, byte[] data, out int replyMsg, out ErrorCode result)
+        public byte[] SendMsg(int msg, byte[] data, ref int replyMsg, ref ErrorCode result)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
-            byte[] returnedData = m_SlaveClient.SendMsg(msg, data, out replyMsg, out result);
+            byte[] returnedData = m_SlaveClient.SendMsg(msg, data, ref replyMsg, ref result);
             m_StatisticsCounter.AddRecivedBytes(returnedData != null ? returnedData.Length : 0);
             return returnedData;
         }
 
-        public byte[] SendMsg(int msg, byte[] data, int timeout, out int replyMsg, out ErrorCode result)
+        public byte[] SendMsg(int msg, byte[] data, int timeout, ref int replyMsg, ref ErrorCode result)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
-            byte[] returnedData = m_SlaveClient.SendMsg(msg, data, timeout, out replyMsg, out result);
+            byte[] returnedData = m_SlaveClient.SendMsg(msg, data, timeout, ref replyMsg, ref result);
             m_StatisticsCounter.AddRecivedBytes(returnedData != null ? returnedData.Length : 0);
             return returnedData;
         }
 
-        public byte[] SendMsg(int msg, byte[] data, out ErrorCode result)
+        public byte[] SendMsg(int msg, byte[] data, ref ErrorCode result)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
-            byte[] returnedData = m_SlaveClient.SendMsg(msg, data, out result);
+            byte[] returnedData = m_SlaveClient.SendMsg(msg, data, ref result);
             m_StatisticsCounter.AddRecivedBytes(returnedData != null ? returnedData.Length : 0);
             return returnedData;
         }
@@ -221,28 +221,28 @@ namespace Torvano.MasterSlave.Statistics
         /// Async sends count only outgoing bytes here; any reply that later arrives is not counted
         /// by this method.
         /// </summary>
-        public ErrorCode SendMsgAsync(object sender, int msg, byte[] data, int timeout, Torvano.Slave.TaskPool.MessageReceivedHandler asyncCallback, out MsgID pmsgID)
+        public ErrorCode SendMsgAsync(object sender, int msg, byte[] data, int timeout, Torvano.MasterSlave.TaskPool.MessageReceivedHandler asyncCallback, ref MsgID pmsgID)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
-            return m_SlaveClient.SendMsgAsync(sender, msg, data, timeout, asyncCallback, out pmsgID);
+            return m_SlaveClient.SendMsgAsync(sender, msg, data, timeout, asyncCallback, ref pmsgID);
         }
 
-        public ErrorCode SendMsgAsync(object sender, int msg, byte[] data, out MsgID pmsgID)
+        public ErrorCode SendMsgAsync(object sender, int msg, byte[] data, ref MsgID pmsgID)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
-            return m_SlaveClient.SendMsgAsync(sender, msg, data, out pmsgID);
+            return m_SlaveClient.SendMsgAsync(sender, msg, data, ref pmsgID);
         }
 
-        public ErrorCode SendMsgAsync(object sender, int msg, byte[] data, int timeout, out MsgID pmsgID)
+        public ErrorCode SendMsgAsync(object sender, int msg, byte[] data, int timeout, ref MsgID pmsgID)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
-            return m_SlaveClient.SendMsgAsync(sender, msg, data, timeout, out pmsgID);
+            return m_SlaveClient.SendMsgAsync(sender, msg, data, timeout, ref pmsgID);
         }
 
-        public ErrorCode SendMsgAsync(object sender, int msg, byte[] data, Torvano.Slave.TaskPool.MessageReceivedHandler asyncCallback, out MsgID pmsgID)
+        public ErrorCode SendMsgAsync(object sender, int msg, byte[] data, Torvano.MasterSlave.TaskPool.MessageReceivedHandler asyncCallback, ref MsgID pmsgID)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
-            return m_SlaveClient.SendMsgAsync(sender, msg, data, asyncCallback, out pmsgID);
+            return m_SlaveClient.SendMsgAsync(sender, msg, data, asyncCallback, ref pmsgID);
         }
 
         /// <summary>
@@ -389,9 +389,9 @@ namespace Torvano.MasterSlave.Statistics
         /// <summary>
         /// Passed through without counting, unlike the SendMsg overloads.
         /// </summary>
-        public byte[] SendMsgSync(int msg, byte[] data, int timeout, out int replyMsg, out ErrorCode result)
+        public byte[] SendMsgSync(int msg, byte[] data, int timeout, ref int replyMsg, ref ErrorCode result)
         {
-            return m_SlaveClient.SendMsgSync(msg, data, timeout, out replyMsg, out result);
+            return m_SlaveClient.SendMsgSync(msg, data, timeout, ref replyMsg, ref result);
         }
 
         public uint MagicNumber1
