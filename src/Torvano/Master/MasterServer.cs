@@ -721,7 +721,7 @@ namespace Torvano.Master
 				if (m_UseSSL)
 				{
 					handshake.UseSSL = true;
-					SslStream stream = new SslStream(new NetworkStream(client, true), false);
+					SslStream stream = new DuplexSslStream(new NetworkStream(client, true));
 
                     try
                     {

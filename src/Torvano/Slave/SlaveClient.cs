@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Slave.Structs;
@@ -184,20 +186,29 @@ namespace Torvano.Slave
 
         public void StartSSL(string serverCertificate)
         {
+            m_UseSSL = true;
+            m_ServerCertificate = serverCertificate;
+            Start();
         }
 
         public void StartSSL(int numThreads, string serverCertificate)
         {
+            m_UseSSL = true;
+            m_ServerCertificate = serverCertificate;
+            Start(numThreads);
         }
 
         public bool ConnectSSL(string ip, int port)
         {
-            return false;
+            return ConnectSSL(ip, port, true);
         }
 
+        /// <summary>
+        /// Connects as Connect does, over an SslStream authenticated for ServerCertificate.
+        /// </summary>
         public bool ConnectSSL(string ip, int port, bool startWorker)
         {
-            return false;
+            return Connect(ip, port, startWorker, true);
         }
 
         public bool Connect(string ip, int port)
@@ -206,6 +217,11 @@ namespace Torvano.Slave
         }
 
         public bool Connect(string ip, int port, bool startWorker)
+        {
+            return Connect(ip, port, startWorker, false);
+        }
+
+        private bool Connect(string ip, int port, bool startWorker, bool useStream)
         {
             Disconnect();
 
@@ -223,6 +239,12 @@ namespace Torvano.Slave
                 socket.Connect(ip, port);
                 socket.ReceiveTimeout = HANDSHAKE_TIMEOUT;
                 stream = new NetworkStream(socket, true);
+                if (useStream)
+                {
+                    SslStream sslStream = new SslStream(stream, false, ValidateServerCertificate);
+                    stream = sslStream;
+                    sslStream.AuthenticateAsClient(m_ServerCertificate);
+                }
 
                 // Magic numbers low byte first, a transport id of 0 (the master reserves one),
                 // then the group in ASCII padded with NULs.
@@ -266,6 +288,7 @@ namespace Torvano.Slave
             lock (m_ConnectSync)
             {
                 m_Stream = stream;
+                m_UseStream = useStream;
                 m_TransportID = transportId;
                 m_LastNetActivity = DateTime.Now;
                 m_KeepAliveTimer = new System.Threading.Timer(OnKeepAlive, null, KEEPALIVE_INTERVAL, KEEPALIVE_INTERVAL);
@@ -281,6 +304,18 @@ namespace Torvano.Slave
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// SSLTrusted tells whether the chain validated on this machine; a certificate whose CN is
+        /// not ServerCertificate, or none, is refused. The name is compared here, since Mono does
+        /// not report a name mismatch once the chain fails.
+        /// </summary>
+        private bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        {
+            m_SSLTrusted = (sslPolicyErrors == SslPolicyErrors.None);
+            return certificate != null &&
+                   string.Equals(new X509Certificate2(certificate).GetNameInfo(X509NameType.SimpleName, false), m_ServerCertificate, StringComparison.OrdinalIgnoreCase);
         }
 
         public void Disconnect()
