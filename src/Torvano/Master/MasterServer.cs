@@ -2414,7 +2414,7 @@ namespace Torvano.Master
 
                 byte[] bytes = BitConverter.GetBytes(state.FileID);
                 Buffer.BlockCopy(bytes, 0, buffer, 0, bytes.Length);
-                bytes = BitConverter.GetBytes(totalSize);
+                bytes = BitConverter.GetBytes(offset);
                 Buffer.BlockCopy(bytes, 0, buffer, 4, bytes.Length);
                 bytes = BitConverter.GetBytes(totalSize);
                 Buffer.BlockCopy(bytes, 0, buffer, 8, bytes.Length);

@@ -620,9 +620,52 @@ namespace Torvano.Slave
             return SendRequest(MsgType.NODEMSG_DATA_REQUEST, msg, data, timeout, request, ref pmsgID);
         }
 
+        /// <summary>
+        /// Asks for a file with FILE_BEGIN, then FILE_PROGRESS from each next offset until the
+        /// total size is reached, then FILE_END. Each reply carries the file id, offset and total
+        /// size (Int32 each) and a chunk, which progressCallback gets; a failed step is reported
+        /// to it as well.
+        /// </summary>
         public ErrorCode GetFile(object sender, int msg, byte[] data, int timeout, FileSendProgressHandler progressCallback)
         {
-            return ErrorCode.ERR_NOTHANDLED;
+            ErrorCode result = ErrorCode.ERR_OK;
+            int replyMsg = 0;
+            int fileId = 0;
+            int offset = 0;
+            int totalSize = 0;
+
+            byte[] reply = SendRequestSync(MsgType.NODEMSG_FILE_BEGIN_REQUEST, msg, data, timeout, ref replyMsg, ref result);
+
+            while (result == ErrorCode.ERR_OK)
+            {
+                fileId = BitConverter.ToInt32(reply, 0);
+                offset = BitConverter.ToInt32(reply, 4);
+                totalSize = BitConverter.ToInt32(reply, 8);
+                byte[] chunk = new byte[reply.Length - 12];
+                Buffer.BlockCopy(reply, 12, chunk, 0, chunk.Length);
+
+                progressCallback(sender, chunk, fileId, offset, totalSize, ErrorCode.ERR_OK);
+
+                offset += chunk.Length;
+                if (offset >= totalSize)
+                {
+                    SendRequestSync(MsgType.NODEMSG_FILE_END_REQUEST, msg, BitConverter.GetBytes(fileId), timeout, ref replyMsg, ref result);
+                    if (result == ErrorCode.ERR_OK)
+                    {
+                        return result;
+                    }
+                    break;
+                }
+
+                byte[] request = new byte[12];
+                Buffer.BlockCopy(BitConverter.GetBytes(fileId), 0, request, 0, 4);
+                Buffer.BlockCopy(BitConverter.GetBytes(offset), 0, request, 4, 4);
+                Buffer.BlockCopy(BitConverter.GetBytes(totalSize), 0, request, 8, 4);
+                reply = SendRequestSync(MsgType.NODEMSG_FILE_PROGRESS_REQUEST, msg, request, timeout, ref replyMsg, ref result);
+            }
+
+            progressCallback(sender, null, fileId, offset, totalSize, result);
+            return result;
         }
 
         /// <summary>
