@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Net;
+using MasterSlave;
 using Torvano.MasterSlave;
 
 namespace Torvano.Master
@@ -21,6 +22,8 @@ namespace Torvano.Master
         private bool m_UseSSL = false;
         private Stream m_Stream = null;
         private Socket m_Socket = null;
+        private ThrottledSocket m_ThrottledSocket = null;
+        private ThrottledStream m_ThrottledStream = null;
         private ProtocolOptions m_ProtocolOptions = new ProtocolOptions();
 
         /// <summary>
@@ -112,12 +115,30 @@ namespace Torvano.Master
         }
 
         /// <summary>
+        /// Sends on a plain connection go through this wrapper of Socket; it throttles only when
+        /// enabled.
+        /// </summary>
+        public ThrottledSocket ThrottledSocket
+        {
+            get { return m_ThrottledSocket; }
+        }
+
+        /// <summary>
+        /// Writes on a secure connection go through this wrapper of Stream.
+        /// </summary>
+        public ThrottledStream ThrottledStream
+        {
+            get { return m_ThrottledStream; }
+        }
+
+        /// <summary>
         /// Initializes a new instance of the EndPoint class
         /// </summary>
         public EndPoint(Socket socket, int uniqueId, IPAddress ip, ProtocolOptions options)
         {
             m_TransportID = uniqueId;
             m_Socket = socket;
+            m_ThrottledSocket = new ThrottledSocket(socket);
             m_ReceiveBuffer = new byte[RECV_CAPACITY];
             m_RecvBufferSize = 0;
             m_IP = ip;
@@ -133,6 +154,7 @@ namespace Torvano.Master
         {
             m_TransportID = uniqueId;
             m_Stream = stream;
+            m_ThrottledStream = new ThrottledStream(stream);
             m_UseSSL = true;
             m_ReceiveBuffer = new byte[RECV_CAPACITY];
             m_RecvBufferSize = 0;
@@ -166,12 +188,12 @@ namespace Torvano.Master
             {
                 if (m_Socket != null)
                 {
-                    m_Socket.Close();
+                    m_ThrottledSocket.Close();
                 }
 
                 if (m_Stream != null)
                 {
-                    m_Stream.Close();
+                    m_ThrottledStream.Close();
                     m_Stream.Dispose();
                 }
             }
@@ -187,12 +209,12 @@ namespace Torvano.Master
             {
                 if (m_Socket != null)
                 {
-                    m_Socket.Close();
+                    m_ThrottledSocket.Close();
                 }
 
                 if (m_Stream != null)
                 {
-                    m_Stream.Close();
+                    m_ThrottledStream.Close();
                 }
 
                 m_SendBuffer = null;

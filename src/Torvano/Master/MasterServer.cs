@@ -643,11 +643,11 @@ namespace Torvano.Master
 									  ep.SendCompleted = false;
                     if (m_UseSSL)
                     {
-                      ep.Stream.BeginWrite(ep.SendBuffer, 0, ep.SendBuffer.Length, BeginWriteCallback, ep);
+                      ep.ThrottledStream.BeginWrite(ep.SendBuffer, 0, ep.SendBuffer.Length, BeginWriteCallback, ep);
                     }
                     else
                     {
-                      ep.Socket.BeginSend(ep.SendBuffer, 0, ep.SendBuffer.Length, SocketFlags.None, BeginSendCallback, ep);
+                      ep.ThrottledSocket.BeginSend(ep.SendBuffer, 0, ep.SendBuffer.Length, SocketFlags.None, BeginSendCallback, ep);
                     }
 								  } // if it's not completed then BeginSend is in progress so wait for it to complete and then it will take care of the new data
 								  else
@@ -1091,13 +1091,18 @@ namespace Torvano.Master
                 }
 
                 EndPoint clis = null;
+				// The throttle is taken from the master as the slave connects.
 				if (handshake.UseSSL)
 				{
 					clis = new EndPoint(handshake.Stream, (int)transportID, handshake.RemoteEndPoint.Address, handshake.ProtocolOptions);
+					clis.ThrottledStream.ThrottleEnabled = m_ThrotteEnabled;
+					clis.ThrottledStream.SendBytesPerSecond = m_SendBytesPerSecond;
 				}
 				else
 				{
 					clis = new EndPoint(handshake.Socket, (int)transportID, handshake.RemoteEndPoint.Address, handshake.ProtocolOptions);
+					clis.ThrottledSocket.ThrottleEnabled = m_ThrotteEnabled;
+					clis.ThrottledSocket.SendBytesPerSecond = m_SendBytesPerSecond;
 				}
 
                 lock (m_ClientsSync)
@@ -1141,7 +1146,7 @@ namespace Torvano.Master
 			{
 				lock(client.TransportSyncRoot)
 				{
-					bytes = client.Socket.EndSend(state);
+					bytes = client.ThrottledSocket.EndSend(state);
 
 					if (bytes < client.SendBuffer.Length || client.SendBuffers.Count > 0)
 					{
@@ -1182,7 +1187,7 @@ namespace Torvano.Master
 
 						client.SendBuffer = sendBuff;
 						client.SendCompleted = false;
-						client.Socket.BeginSend(client.SendBuffer, 0, client.SendBuffer.Length, SocketFlags.None, BeginSendCallback, client);
+						client.ThrottledSocket.BeginSend(client.SendBuffer, 0, client.SendBuffer.Length, SocketFlags.None, BeginSendCallback, client);
 					}
 					else
 					{
@@ -1216,7 +1221,7 @@ namespace Torvano.Master
 			{
 				lock(client.TransportSyncRoot)
 				{
-					client.Stream.EndWrite(state);
+					client.ThrottledStream.EndWrite(state);
 
 					if (client.SendBuffers.Count > 0)
 					{
@@ -1239,7 +1244,7 @@ namespace Torvano.Master
 						client.SendBuffer = sendBuff;
 						client.SendCompleted = false;
 
-						client.Stream.BeginWrite(client.SendBuffer, 0, client.SendBuffer.Length, BeginWriteCallback, client);
+						client.ThrottledStream.BeginWrite(client.SendBuffer, 0, client.SendBuffer.Length, BeginWriteCallback, client);
 					}
 					else
 					{
@@ -2659,11 +2664,11 @@ namespace Torvano.Master
                             client.SendCompleted = false;
                             if (m_UseSSL)
                             {
-                                client.Stream.BeginWrite(client.SendBuffer, 0, client.SendBuffer.Length, BeginWriteCallback, client);
+                                client.ThrottledStream.BeginWrite(client.SendBuffer, 0, client.SendBuffer.Length, BeginWriteCallback, client);
                             }
                             else
                             {
-                                client.Socket.BeginSend(client.SendBuffer, 0, client.SendBuffer.Length, SocketFlags.None, BeginSendCallback, client);
+                                client.ThrottledSocket.BeginSend(client.SendBuffer, 0, client.SendBuffer.Length, SocketFlags.None, BeginSendCallback, client);
                             }
                         }
                         else
@@ -2677,7 +2682,7 @@ namespace Torvano.Master
 
 							if ((oldSize + buf.Length) > m_SendBuffThreshold)
 							{
-								return ErrorCode.ERR_NOBUFFERSPACE;
+								return OnSendBufferOverflow(transportId);
 							}
 
 							client.SendBuffers.Add(buf);
@@ -2748,11 +2753,11 @@ namespace Torvano.Master
                         c.SendCompleted = false;
                         if (m_UseSSL)
                         {
-                            c.Stream.BeginWrite(c.SendBuffer, 0, c.SendBuffer.Length, BeginWriteCallback, c);
+                            c.ThrottledStream.BeginWrite(c.SendBuffer, 0, c.SendBuffer.Length, BeginWriteCallback, c);
                         }
                         else
                         {
-                            c.Socket.BeginSend(c.SendBuffer, 0, c.SendBuffer.Length, SocketFlags.None, BeginSendCallback, c);
+                            c.ThrottledSocket.BeginSend(c.SendBuffer, 0, c.SendBuffer.Length, SocketFlags.None, BeginSendCallback, c);
                         }
                     }
                     else
@@ -2766,7 +2771,7 @@ namespace Torvano.Master
 
 						if ((sendSize + bytes.Length) > m_SendBuffThreshold)
 						{
-							return ErrorCode.ERR_NOBUFFERSPACE;
+							return OnSendBufferOverflow(transportId);
 						}
 
                         c.SendBuffers.Add(bytes);
@@ -2789,6 +2794,25 @@ namespace Torvano.Master
             }
 
             return ErrorCode.ERR_OK;
+        }
+
+        /// <summary>
+        /// Raises SendBufferOverflow; a handler that sets disconnectClient has the slave dropped.
+        /// </summary>
+        private ErrorCode OnSendBufferOverflow(int transportId)
+        {
+            bool disconnectClient = false;
+            if (SendBufferOverflow != null)
+            {
+                SendBufferOverflow(transportId, ref disconnectClient);
+            }
+
+            if (disconnectClient)
+            {
+                Cleanup(transportId);
+            }
+
+            return ErrorCode.ERR_NOBUFFERSPACE;
         }
 
         public int[] Transports

@@ -355,8 +355,10 @@ namespace Torvano.MasterSlave.Statistics
             {
                 byte[] retData = MessageReceived(userMsg, ref replyMsg, data);
                 
-                // The handler's reply is counted as sent, so a handler returning null throws here.
-                m_StatisticsCounter.AddSentBytes(retData.Length);
+                // The handler's reply is counted as sent, since that reply goes back to the
+                // master. A null reply adds nothing to the sent total.
+                if (retData != null)
+                    m_StatisticsCounter.AddSentBytes(retData.Length);
                 return retData;
             }
 
