@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using Slave.Structs;
 using Xunit;
@@ -99,6 +100,23 @@ namespace Torvano.MasterSlave.Tests
                 {
                     release.Set();
                 }
+            }
+        }
+
+        [Fact]
+        public void SendKeepAlive_SendsAKeepaliveWhenIdle()
+        {
+            using (Loopback lb = new Loopback())
+            {
+                Assert.True(lb.Connect());
+                long sent = lb.Slave.BytesSent;
+                DateTime active = lb.Slave.LastNetActivity;
+
+                lb.Slave.SendKeepAlive = true;
+
+                Assert.True(Loopback.Until(() => lb.Slave.BytesSent == sent + 24));
+                Assert.True(lb.Slave.LastNetActivity > active);
+                Assert.True(lb.Slave.IsConnected);
             }
         }
 

@@ -73,7 +73,7 @@ namespace Torvano.MasterSlave.Tests
             return cond();
         }
 
-        static int FreePort()
+        public static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

@@ -184,6 +184,45 @@ namespace Torvano.MasterSlave.Tests
             }
         }
 
+        /// <summary>
+        /// Both sides with MessageHandling.Asynchronous: BeginMessageReceived answered later by
+        /// EndMessageReceived, and a throwing handler raising BeginMessageReceivedFailed.
+        /// </summary>
+        [Fact]
+        public void AsynchronousHandling_AnswersBothWays()
+        {
+            using (Loopback lb = new Loopback(MasterSlaveFactory.CreateMaster(MessageHandling.Asynchronous), MasterSlaveFactory.CreateSlave(MessageHandling.Asynchronous)))
+            {
+                ManualResetEvent failed = new ManualResetEvent(false);
+                lb.Master.BeginMessageReceived += (state, id, msg, data) =>
+                {
+                    if (msg == 13)
+                    {
+                        throw new InvalidOperationException("handler fails");
+                    }
+                    ThreadPool.QueueUserWorkItem(o => lb.Master.EndMessageReceived(state, msg + 1, Pong));
+                };
+                lb.Master.BeginMessageReceivedFailed += (state, id, msg, data) => failed.Set();
+                lb.Slave.BeginMessageReceived += (state, msg, data) =>
+                {
+                    ThreadPool.QueueUserWorkItem(o => lb.Slave.EndMessageReceived(state, msg + 1, Pong));
+                };
+                Assert.True(lb.Connect());
+
+                AssertSlaveGetsPong(lb.Slave);
+
+                ErrorCode result = ErrorCode.ERR_SYSTEMERROR;
+                int replyMsg = 0;
+                Assert.Equal(Pong, lb.Master.SendMsg(lb.Slave.TransportID, 30, Ping, 5000, ref replyMsg, ref result));
+                Assert.Equal(ErrorCode.ERR_OK, result);
+                Assert.Equal(31, replyMsg);
+
+                MsgID msgId = new MsgID();
+                Assert.Equal(ErrorCode.ERR_OK, lb.Slave.SendMsgAsync(null, 13, Ping, ref msgId));
+                Assert.True(failed.WaitOne(Loopback.Wait));
+            }
+        }
+
         [Fact]
         public void ThrowingHandler_RaisesMessageReceivedFailed()
         {

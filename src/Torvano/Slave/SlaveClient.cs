@@ -24,7 +24,7 @@ namespace Torvano.Slave
 
         private const int MSG_TIMEOUT = 90000; // 90 seconds, as the master
         private const int HANDSHAKE_TIMEOUT = 5000; // 5 seconds
-        private const int KEEPALIVE_INTERVAL = 5000; // 5 seconds
+        private const int KEEPALIVE_INTERVAL = 2000; // 2 seconds
         private const int RECV_BUFFER_SIZE = 8192;
         private const int HANDSHAKE_SIZE = 44;
         private const int GROUP_SIZE = 32;

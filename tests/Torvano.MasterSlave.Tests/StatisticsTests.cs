@@ -1,0 +1,54 @@
+using System.Threading;
+using Slave.Structs;
+using Torvano.MasterSlave.Statistics;
+using Xunit;
+
+namespace Torvano.MasterSlave.Tests
+{
+    /// <summary>
+    /// The counters are process-wide: the tests that use wrappers share this collection, so they
+    /// never run beside each other.
+    /// </summary>
+    [Collection("Statistics")]
+    public class StatisticsTests
+    {
+        [Fact]
+        public void WrappersAddUpPayloadBytesAndReset()
+        {
+            ManualResetEvent eventReceived = new ManualResetEvent(false);
+            bool slaveFailed = false;
+            using (Loopback net = new Loopback(MasterSlaveFactory.CreateMasterWithStatistics(), MasterSlaveFactory.CreateSlaveWithStatistics()))
+            {
+                IMasterServer master = net.Master;
+                ISlaveClient slave = net.Slave;
+                master.MessageReceived += (int transportId, int userMsg, ref int answer, byte[] data) => new byte[20];
+                // A handler that answers with no data must not make the slave's wrapper fail.
+                slave.MessageReceived += (int userMsg, ref int answer, byte[] data) => null;
+                slave.MessageReceivedFailed += (int userMsg, ref int answer, byte[] data) => slaveFailed = true;
+                slave.EventReceived += (userMsg, data) => eventReceived.Set();
+                Assert.True(net.Connect());
+                MasterSlaveFactory.GetGlobalCounter().Reset();
+
+                ErrorCode result = ErrorCode.ERR_NOTHANDLED;
+                Assert.Equal(20, slave.SendMsg(1, new byte[10], 5000, ref result).Length);
+                Assert.Empty(master.SendMsg(slave.TransportID, 2, new byte[30], 5000, ref result));
+                Assert.Equal(ErrorCode.ERR_OK, result);
+                Assert.Equal(ErrorCode.ERR_OK, master.PostMsg(slave.TransportID, 3, new byte[5]));
+                Assert.True(eventReceived.WaitOne(5000));
+
+                Assert.False(slaveFailed);
+                IStatisticsCounter masterCounter = MasterSlaveFactory.GetMasterCounter();
+                IStatisticsCounter slaveCounter = MasterSlaveFactory.GetSlaveCounter();
+                Assert.Equal(55, masterCounter.BytesSent);
+                Assert.Equal(10, masterCounter.BytesReceived);
+                Assert.Equal(10, slaveCounter.BytesSent);
+                Assert.Equal(55, slaveCounter.BytesReceived);
+                Assert.Equal(65, MasterSlaveFactory.GetGlobalCounter().BytesSent);
+                Assert.Equal(65, MasterSlaveFactory.GetGlobalCounter().BytesReceived);
+
+                MasterSlaveFactory.GetGlobalCounter().Reset();
+                Assert.Equal(0, masterCounter.BytesSent + slaveCounter.BytesReceived);
+            }
+        }
+    }
+}
