@@ -31,7 +31,8 @@ namespace Torvano.MasterSlave.Tests
         [Fact]
         public void SlaveAsks_MasterAnswers()
         {
-            using (Loopback lb = new Loopback())
+            TaskPool pool = new TaskPool();
+            using (Loopback lb = new Loopback(null, MasterSlaveFactory.CreateSlave(MasterSlaveFactory.DEFAULT_GROUP, pool)))
             {
                 byte[] seen = null;
                 lb.Master.MessageReceived += (int id, int msg, ref int replyMsg, byte[] data) =>
@@ -62,6 +63,18 @@ namespace Torvano.MasterSlave.Tests
                 Assert.Equal(21, asyncReply);
                 Assert.Equal(Pong, asyncData);
                 Assert.Equal(ErrorCode.ERR_OK, asyncResult);
+
+                // Without a callback the reply is raised on the TaskPool's MessageReceived.
+                done.Reset();
+                pool.MessageReceived += (s, m, d, r) =>
+                {
+                    state = s; asyncReply = m;
+                    done.Set();
+                };
+                Assert.Equal(ErrorCode.ERR_OK, lb.Slave.SendMsgAsync(pool, 30, Ping, ref id2));
+                Assert.True(done.WaitOne(Loopback.Wait));
+                Assert.Same(pool, state);
+                Assert.Equal(31, asyncReply);
             }
         }
 
