@@ -55,6 +55,13 @@ namespace Torvano.MasterSlave.Tests
                 Extract(p, frame, crc, out ok, out bad);
                 Assert.False(ok);
                 Assert.Equal(InvalidMessageParts.CRC, bad & InvalidMessageParts.CRC);
+
+                // A length field below the header's own 24 bytes is refused, not parsed.
+                frame = p.ComposeMessage(Request, 42, Text, new ProtocolOptions(), 1000, 7, 123);
+                System.BitConverter.GetBytes(0).CopyTo(frame, 12);
+                Extract(p, frame, new ProtocolOptions(), out ok, out bad);
+                Assert.False(ok);
+                Assert.Equal(InvalidMessageParts.Length, bad);
             }
         }
 

@@ -54,6 +54,13 @@ namespace MasterSlave.Protocols
                     return false;
                 }
 
+                // Length counts the header too, so a smaller value cannot be a frame.
+                if (h.Length < 24)
+                {
+                    invalidMessageParts |= InvalidMessageParts.Length;
+                    return false;
+                }
+
                 // A partial message stops parsing without error; the caller keeps the bytes from
                 // offset onward and waits for more data.
                 if ((start + h.Length) > dataLength)
