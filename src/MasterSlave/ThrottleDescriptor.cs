@@ -12,6 +12,7 @@ namespace MasterSlave
         public Socket Socket;
         public Stream Stream;
         public byte[] Buffer;
+        public int BufferOffset;
         public int BufferSize;
         public int BytesPerSecond;
         public AsyncCallback Callback;

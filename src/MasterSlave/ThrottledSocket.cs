@@ -57,8 +57,8 @@ namespace MasterSlave
 			}
 			set
 			{
-				// Zero is accepted here too, and then every throttled send becomes zero bytes.
-				if (value < 0)
+				// A zero limit would make every throttled send zero bytes.
+				if (value <= 0)
 				{
 					throw new ArgumentException("Send bandwidth limit must be greater than 0");
 				}
@@ -109,7 +109,7 @@ namespace MasterSlave
 			{
 				if (m_Socket != null)
 				{
-			m_Socket.BeginSend(m_Throttle.Buffer, m_Throttle.Offset,
+			m_Socket.BeginSend(m_Throttle.Buffer, m_Throttle.BufferOffset + m_Throttle.Offset,
 					Math.Min(totalBytes,
 					   m_Throttle.BufferSize - m_Throttle.Offset),
 						SocketFlags.None, new AsyncCallback(IntermediateSendCallback), state);
@@ -210,6 +210,7 @@ namespace MasterSlave
 			{
 				m_Throttle.Socket = m_Socket;
 				m_Throttle.Buffer = buffer;
+				m_Throttle.BufferOffset = offset;
 				m_Throttle.BufferSize = size;
 				m_Throttle.BytesPerSecond = this.m_SendBytesPerSecond;
 				m_Throttle.Callback = callback;
@@ -234,7 +235,7 @@ namespace MasterSlave
 						m_LastPulseTime = m_LastSendTime = DateTime.Now;
 
 				// start another throttled write to the socket.
-				return m_Socket.BeginSend(m_Throttle.Buffer, m_Throttle.Offset,
+				return m_Socket.BeginSend(m_Throttle.Buffer, m_Throttle.BufferOffset + m_Throttle.Offset,
 					Math.Min(m_SendBytesPerSecond,
 					   m_Throttle.BufferSize - m_Throttle.Offset),
 						SocketFlags.None, new AsyncCallback(IntermediateSendCallback), m_Throttle.State);
@@ -245,13 +246,15 @@ namespace MasterSlave
 						if (m_LastPulseBytes >= m_SendBytesPerSecond)
 						{
 							// let the timer callback restart the throttled send after pulse interval expires.
+							if (m_ThrottleTimer != null)
+								m_ThrottleTimer.Dispose();
 							m_ThrottleTimer = new Timer(new TimerCallback(ThrottleCallback), m_Throttle.State, THROTTLE_PULSE_INTERVAL, Timeout.Infinite);	
 						}
 						else
 						{
 					// otherwise write out another segment, limited to what is left of this pulse's allowance
 							m_LastSendTime = DateTime.Now;
-					return m_Socket.BeginSend(m_Throttle.Buffer, m_Throttle.Offset,
+					return m_Socket.BeginSend(m_Throttle.Buffer, m_Throttle.BufferOffset + m_Throttle.Offset,
 						Math.Min(m_SendBytesPerSecond - m_LastPulseBytes,
 								   m_Throttle.BufferSize - m_Throttle.Offset),
 							SocketFlags.None, new AsyncCallback(IntermediateSendCallback), m_Throttle.State);

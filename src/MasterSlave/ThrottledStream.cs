@@ -66,9 +66,9 @@ namespace MasterSlave
 			}
 			set
 			{
-				// Zero passes this check, but with a zero limit each throttled chunk is zero bytes
-				// long, so the write stops advancing.
-				if (value < 0)
+				// A zero limit would make each throttled chunk zero bytes long, so the write would
+				// never advance.
+				if (value <= 0)
 				{
 					throw new ArgumentException("Write bandwidth limit must be greater than 0");
 				}
@@ -126,7 +126,7 @@ namespace MasterSlave
 					// 2500 bytes left sends 1000.
 					int size = Math.Min(m_SendBytesPerSecond, m_Throttle.BufferSize - m_Throttle.Offset);
 					m_Throttle.ScheduledSize = size;
-					m_Stream.BeginWrite(m_Throttle.Buffer, m_Throttle.Offset, size, new AsyncCallback(IntermediateSendCallback), state);
+					m_Stream.BeginWrite(m_Throttle.Buffer, m_Throttle.BufferOffset + m_Throttle.Offset, size, new AsyncCallback(IntermediateSendCallback), state);
 				}
 			}
 		}
@@ -199,6 +199,7 @@ namespace MasterSlave
 				// completes overwrites this state.
 				m_Throttle.Stream = m_Stream;
 				m_Throttle.Buffer = buffer;
+				m_Throttle.BufferOffset = offset;
 				m_Throttle.BufferSize = size;
 				m_Throttle.BytesPerSecond = this.m_SendBytesPerSecond;
 				m_Throttle.Callback = callback;
@@ -242,7 +243,7 @@ namespace MasterSlave
 				// start another throttled write to the stream.
 			  int size = Math.Min(m_SendBytesPerSecond, m_Throttle.BufferSize - m_Throttle.Offset);
 			  m_Throttle.ScheduledSize = size;
-				return m_Stream.BeginWrite(m_Throttle.Buffer, m_Throttle.Offset, size, new AsyncCallback(IntermediateSendCallback), m_Throttle.State);
+				return m_Stream.BeginWrite(m_Throttle.Buffer, m_Throttle.BufferOffset + m_Throttle.Offset, size, new AsyncCallback(IntermediateSendCallback), m_Throttle.State);
 			}
 			else
 			{
@@ -250,6 +251,8 @@ namespace MasterSlave
 				if (m_LastPulseBytes >= m_SendBytesPerSecond)
 				{
 					// let the timer callback restart the throttled send after pulse interval expires.
+					if (m_ThrottleTimer != null)
+						m_ThrottleTimer.Dispose();
 					m_ThrottleTimer = new Timer(new TimerCallback(ThrottleCallback), m_Throttle.State, THROTTLE_PULSE_INTERVAL, Timeout.Infinite);
 				}
 				else
@@ -258,7 +261,7 @@ namespace MasterSlave
 					int size = Math.Min(m_SendBytesPerSecond - m_LastPulseBytes, m_Throttle.BufferSize - m_Throttle.Offset);
 					m_Throttle.ScheduledSize = size;
 					m_LastSendTime = DateTime.Now;
-					return m_Stream.BeginWrite(m_Throttle.Buffer, m_Throttle.Offset, size, new AsyncCallback(IntermediateSendCallback), m_Throttle.State);
+					return m_Stream.BeginWrite(m_Throttle.Buffer, m_Throttle.BufferOffset + m_Throttle.Offset, size, new AsyncCallback(IntermediateSendCallback), m_Throttle.State);
 				}
 			}
 			return null;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using MasterSlave;
@@ -17,6 +18,7 @@ namespace Torvano.MasterSlave.Tests
             MemoryStream target = new MemoryStream();
             ThrottledStream stream = new ThrottledStream(target);
             stream.ThrottleEnabled = true;
+            Assert.Throws<ArgumentException>(() => stream.SendBytesPerSecond = 0);
             stream.SendBytesPerSecond = 1000;
             byte[] data = new byte[2500];
             new Random(3).NextBytes(data);
@@ -28,6 +30,38 @@ namespace Torvano.MasterSlave.Tests
             Assert.True(written.WaitOne(10000));
             Assert.InRange(watch.ElapsedMilliseconds, 1800, 6000);
             Assert.Equal(data, target.ToArray());
+        }
+
+        [Fact]
+        public void ThrottledSendsTakeTheCallersRange()
+        {
+            byte[] data = { 1, 2, 3, 4, 5, 6 };
+            MemoryStream target = new MemoryStream();
+            ThrottledStream stream = new ThrottledStream(target);
+            stream.ThrottleEnabled = true;
+            ManualResetEvent written = new ManualResetEvent(false);
+            stream.BeginWrite(data, 2, 3, result => { stream.EndWrite(result); written.Set(); }, null);
+            Assert.True(written.WaitOne(5000));
+            Assert.Equal(new byte[] { 3, 4, 5 }, target.ToArray());
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                client.Connect((IPEndPoint)listener.LocalEndpoint);
+                using (Socket peer = listener.AcceptSocket())
+                {
+                    ThrottledSocket socket = new ThrottledSocket(client);
+                    socket.ThrottleEnabled = true;
+                    int sent = 0;
+                    ManualResetEvent done = new ManualResetEvent(false);
+                    socket.BeginSend(data, 2, 3, SocketFlags.None, result => { sent = socket.EndSend(result); done.Set(); }, null);
+                    Assert.True(done.WaitOne(5000));
+                    Assert.Equal(3, sent);
+                    Assert.Equal(new byte[] { 3, 4, 5 }, Loopback.ReadExactly(peer, 3));
+                }
+            }
+            listener.Stop();
         }
 
         /// <summary>
