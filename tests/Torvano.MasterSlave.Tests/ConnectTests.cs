@@ -1,5 +1,7 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Slave.Structs;
 using Xunit;
@@ -44,6 +46,30 @@ namespace Torvano.MasterSlave.Tests
                 Assert.Equal(RejectReason.InvalidGroup, reason);
                 Assert.False(lb.Slave.IsConnected);
                 Assert.Equal(0, lb.Master.NumClients);
+            }
+        }
+
+        [Fact]
+        public void WrongGroupNamingAConnectedId_LeavesThatSlave()
+        {
+            using (Loopback lb = new Loopback())
+            using (Socket raw = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                Assert.True(lb.Connect());
+                int tid = lb.Slave.TransportID;
+                byte[] hs = new byte[44];
+                BitConverter.GetBytes(lb.Master.MagicNumber1).CopyTo(hs, 0);
+                BitConverter.GetBytes(lb.Master.MagicNumber2).CopyTo(hs, 4);
+                BitConverter.GetBytes(tid).CopyTo(hs, 8);
+                Encoding.ASCII.GetBytes("other").CopyTo(hs, 12);
+
+                raw.Connect(Loopback.IP, lb.Port);
+                raw.Send(hs);
+                raw.ReceiveTimeout = (int)Loopback.Wait.TotalMilliseconds;
+
+                Assert.Equal(0, raw.Receive(new byte[1]));
+                Assert.True(lb.Master.ContainsClient(tid));
+                Assert.Equal(1, lb.Master.NumClients);
             }
         }
 

@@ -25,9 +25,11 @@ namespace Torvano.MasterSlave.Tests
             byte[] file = new byte[3 * CHUNK + CHUNK / 2];
             new Random(5).NextBytes(file);
             bool ended = false;
+            ManualResetEvent timedOut = new ManualResetEvent(false);
             using (Loopback net = new Loopback())
             {
                 IMasterServer master = net.Master;
+                master.FileSendTimeout = 300;
                 master.BeginFileStart += (state, transportId, userMsg, fileId, data, result) => master.EndFileStart(state, 0, file.Length, Part(file, 0));
                 master.BeginFileProgress += (state, transportId, fileId, offset, totalSize, data, result) =>
                 {
@@ -35,13 +37,17 @@ namespace Torvano.MasterSlave.Tests
                     {
                         master.EndFileProgress(state, offset, file.Length, Part(file, offset));
                     }
+                    else if (result == ErrorCode.ERR_TIMEOUT)
+                    {
+                        timedOut.Set();
+                    }
                 };
                 master.BeginFileEnd += (state, transportId, fileId, data, result) => { ended = true; master.EndFileEnd(state, new byte[0]); };
                 Assert.True(net.Connect());
 
                 MemoryStream received = new MemoryStream();
                 List<int> offsets = new List<int>();
-                ErrorCode fileResult = net.Slave.GetFile(null, 1, new byte[] { 1 }, 5000, (state, data, fileId, offset, totalSize, result) =>
+                ErrorCode fileResult = net.Slave.GetFile(null, 1, new byte[] { 1 }, 1000, (state, data, fileId, offset, totalSize, result) =>
                 {
                     Assert.Equal(ErrorCode.ERR_OK, result);
                     Assert.Equal(file.Length, totalSize);
@@ -53,6 +59,8 @@ namespace Torvano.MasterSlave.Tests
                 Assert.Equal(new[] { 0, CHUNK, 2 * CHUNK, 3 * CHUNK }, offsets);
                 Assert.Equal(file, received.ToArray());
                 Assert.True(ended);
+                // A finished transfer raises no file timeout when the requests' due times pass.
+                Assert.False(timedOut.WaitOne(1500));
             }
         }
 

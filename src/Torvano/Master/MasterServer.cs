@@ -450,7 +450,11 @@ namespace Torvano.Master
                     m_Listener.Close();
                     foreach (EndPoint clnt in m_Clients.Values)
                     {
-                        clnt.Cleanup();
+                        // A handshake in progress holds its reserved id with a null entry.
+                        if (clnt != null)
+                        {
+                            clnt.Cleanup();
+                        }
                     }
                     m_Clients.Clear();
                 }
@@ -1003,6 +1007,8 @@ namespace Torvano.Master
 				if (agentGroup != m_Group)
 				{
 					valid = false;
+					// The id the peer sent was never reserved here, so the refusal must not free it.
+					transportID = 0;
 					nodeId.Result = (uint)ErrorCode.ERR_WRONGGROUP;
 					handshake.Valid = false;
                     if (ClientRejected != null)
@@ -1055,7 +1061,7 @@ namespace Torvano.Master
 
 					if (!sendOK)
 					{
-						sendOK = false;
+						valid = false;
 					}
 				} // if(valid)
 			}
@@ -1493,6 +1499,7 @@ namespace Torvano.Master
                     foreach (Message item in items)
                     {
                         m_PendingWorkItems.Enqueue(item);
+                        Interlocked.Increment(ref m_NumMsgs);
                     }
                 }
                 m_WorkItemAddedEvent.Set();
@@ -1704,7 +1711,12 @@ namespace Torvano.Master
                             {
                                 if (m_SlaveTimeouts.ContainsKey(context.DueTime))
                                 {
-						            m_SlaveTimeouts.Remove(context.DueTime);
+                                    // Other requests due at the same tick keep their entries.
+                                    m_SlaveTimeouts[context.DueTime].Remove(msgID.Unique);
+                                    if (m_SlaveTimeouts[context.DueTime].Count == 0)
+                                    {
+						                m_SlaveTimeouts.Remove(context.DueTime);
+                                    }
 
 						            DateTime now = DateTime.Now;
 						            var enumer = m_SlaveTimeouts.GetEnumerator();
@@ -1961,6 +1973,11 @@ namespace Torvano.Master
 
 							    int fileID = BitConverter.ToInt32(msg.Data, 0);
 							    asyncState.FileID = fileID;
+							    // The transfer is over, so its file timeout must not fire any more.
+							    lock (m_FileStateSync)
+							    {
+							        m_FileStateObjects.Remove(fileID);
+							    }
 							    byte[] fileData = new byte[msg.Data.Length - 4];
 							    Array.Copy(msg.Data, 4, fileData, 0, fileData.Length);
 
@@ -2601,7 +2618,7 @@ namespace Torvano.Master
 
             uint msgSeq = (uint)NextMsgSeq();
 
-			byte[] buf = m_Protocol.ComposeMessage((byte)MsgType.NODEMSG_DATA_REQUEST, msg, data, client.GetOptions(), timeout, (ushort)transportId, (uint)msgSeq);
+			byte[] buf = m_Protocol.ComposeMessage((byte)msgType, msg, data, client.GetOptions(), timeout, (ushort)transportId, (uint)msgSeq);
 
             MsgID msgId = new MsgID();
             msgId.UserMsg = (uint)msg;
