@@ -50,5 +50,23 @@ namespace Torvano.MasterSlave.Tests
                 Assert.Equal(0, masterCounter.BytesSent + slaveCounter.BytesReceived);
             }
         }
+
+        [Fact]
+        public void AsynchronousReplyCountsAsSent()
+        {
+            IMasterServer master = MasterSlaveFactory.CreateMasterWithStatistics(MasterSlaveFactory.DEFAULT_GROUP, MessageHandling.Asynchronous);
+            using (Loopback net = new Loopback(master))
+            {
+                master.BeginMessageReceived += (state, transportId, userMsg, data) => master.EndMessageReceived(state, new byte[20]);
+                Assert.True(net.Connect());
+                MasterSlaveFactory.GetGlobalCounter().Reset();
+
+                ErrorCode result = ErrorCode.ERR_NOTHANDLED;
+                Assert.Equal(20, net.Slave.SendMsg(1, new byte[10], 5000, ref result).Length);
+
+                Assert.Equal(20, MasterSlaveFactory.GetMasterCounter().BytesSent);
+                Assert.Equal(10, MasterSlaveFactory.GetMasterCounter().BytesReceived);
+            }
+        }
     }
 }

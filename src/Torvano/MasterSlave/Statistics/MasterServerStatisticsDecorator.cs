@@ -234,16 +234,16 @@ namespace Torvano.MasterSlave.Statistics
 
         public ErrorCode EndMessageReceived(MasterServer.AsyncState state, int replyUserMsg, byte[] data)
         {
-            // Counts the reply data handed in by the caller under the received total. It is
-            // counted before forwarding, whatever the returned ErrorCode.
-            m_StatisticsCounter.AddRecivedBytes(data.Length);
+            // Counts the reply data handed in by the caller under the sent total, as the
+            // synchronous path does. It is counted before forwarding, whatever the returned ErrorCode.
+            m_StatisticsCounter.AddSentBytes(data.Length);
             return m_MasterServer.EndMessageReceived(state, replyUserMsg, data);
         }
 
         public ErrorCode EndMessageReceived(MasterServer.AsyncState state, byte[] data)
         {
             // Counted the same way as the overload that takes replyUserMsg.
-            m_StatisticsCounter.AddRecivedBytes(data.Length);
+            m_StatisticsCounter.AddSentBytes(data.Length);
             return m_MasterServer.EndMessageReceived(state, data);
         }
 

@@ -120,12 +120,12 @@ namespace Torvano.MasterSlave.Statistics
         public event SlaveClient.DisconnectedHandler Disconnected;
 
         /// <summary>
-        /// Counted as received bytes even though this method hands a reply back out through the
-        /// wrapped client.
+        /// Counted as sent bytes, since this method hands a reply back out through the wrapped
+        /// client.
         /// </summary>
         public void EndMessageReceived(AsyncSlaveState state, int replyUserMsg, byte[] data)
         {
-            m_StatisticsCounter.AddRecivedBytes(data.Length);
+            m_StatisticsCounter.AddSentBytes(data.Length);
             m_SlaveClient.EndMessageReceived(state, replyUserMsg, data);
         }
 
