@@ -33,22 +33,24 @@ namespace Slave
             if (m_LookupCalculated)
                 return;
 
-            // On the first pass two threads may both build the table; each writes the same values.
-            m_Lookup = new UInt32[256];
+            // On the first pass two threads may both build a table; each builds its own and only
+            // a finished one is published, so no reader sees a table still being filled.
+            UInt32[] lookup = new UInt32[256];
 
             for (UInt32 a = 0; a < 0x100; a++)
-                m_Lookup[a] = 0;
+                lookup[a] = 0;
 
             for (UInt32 i = 0; i <= 0xFF; i++)
             {
                 // Each entry is built MSB-first, then mirrored to give the reflected, LSB-first
                 // table that GetChecksum expects.
-                m_Lookup[i] = Reflect(i, 8) << 24;
+                lookup[i] = Reflect(i, 8) << 24;
                 for (int j = 0; j < 8; j++)
-                    m_Lookup[i] = (m_Lookup[i] << 1) ^ ((m_Lookup[i] & (1ul << 31)) != 0 ? CRC_POLYNOMIAL : 0);
-                m_Lookup[i] = Reflect(m_Lookup[i], 32);
+                    lookup[i] = (lookup[i] << 1) ^ ((lookup[i] & (1ul << 31)) != 0 ? CRC_POLYNOMIAL : 0);
+                lookup[i] = Reflect(lookup[i], 32);
             }
 
+            m_Lookup = lookup;
             m_LookupCalculated = true;
         }
 

@@ -1,12 +1,31 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Slave.Structs;
+using Torvano.Master;
 using Xunit;
 
 namespace Torvano.MasterSlave.Tests
 {
     public class DisconnectTests
     {
+        [Fact]
+        public void SlaveDescIsNotConnectedAfterDisconnect()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            client.Connect((IPEndPoint)listener.LocalEndpoint);
+            using (Socket peer = listener.AcceptSocket())
+            {
+                SlaveDesc desc = new SlaveDesc(client, 1);
+                desc.Disconnect();
+                Assert.False(desc.IsConnected);
+            }
+            listener.Stop();
+        }
+
         static readonly byte[] Ping = { 1, 2, 3 };
 
         /// <summary>Makes the master's handler hold each request until release is set.</summary>

@@ -141,8 +141,9 @@ namespace Torvano.Master
 
         /// <summary>
         /// Probes a socket with a zero-byte out-of-band send and then reads Connected, which is
-        /// updated by that last operation. A stream counts as connected while it can both read and
-        /// write, and any exception there counts as disconnected.
+        /// updated by that last operation; a socket closed by Disconnect counts as disconnected. A
+        /// stream counts as connected while it can both read and write, and any exception there
+        /// counts as disconnected.
         /// </summary>
         public bool IsConnected
         {
@@ -153,16 +154,23 @@ namespace Torvano.Master
                     // Detect if client disconnected
                     if (m_Socket != null)
                     {
-                        // Non-blocking mode lets the probe return at once instead of stalling the
-                        // caller while holding the lock.
-                        m_Socket.Blocking = false;
-                        SocketError errorCode = SocketError.Success;
-                        m_Socket.Send(new byte[0], 0, 0, SocketFlags.OutOfBand, out errorCode);
-                        // Blocking mode is restored before returning, so normal reads and writes
-                        // behave as before.
-                        m_Socket.Blocking = true;
+                        try
+                        {
+                            // Non-blocking mode lets the probe return at once instead of stalling
+                            // the caller while holding the lock.
+                            m_Socket.Blocking = false;
+                            SocketError errorCode = SocketError.Success;
+                            m_Socket.Send(new byte[0], 0, 0, SocketFlags.OutOfBand, out errorCode);
+                            // Blocking mode is restored before returning, so normal reads and
+                            // writes behave as before.
+                            m_Socket.Blocking = true;
 
-                        return m_Socket.Connected;
+                            return m_Socket.Connected;
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                            // Disconnect closes the socket but keeps the field.
+                        }
                     }
                     else
                         if (m_Stream != null)
