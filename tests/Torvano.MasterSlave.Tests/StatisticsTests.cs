@@ -68,5 +68,51 @@ namespace Torvano.MasterSlave.Tests
                 Assert.Equal(10, MasterSlaveFactory.GetMasterCounter().BytesReceived);
             }
         }
+
+        /// <summary>
+        /// A file chunk the master hands out counts as sent; a transfer whose start is never
+        /// answered reaches the handler as a file timeout (it comes with no data).
+        /// </summary>
+        [Fact]
+        public void FileTransferThroughTheWrapper()
+        {
+            IMasterServer master = MasterSlaveFactory.CreateMasterWithStatistics();
+            byte[] chunk = new byte[1000];
+            bool answer = true;
+            ManualResetEvent timedOut = new ManualResetEvent(false);
+            using (Loopback net = new Loopback(master))
+            {
+                master.FileSendTimeout = 100;
+                master.BeginFileStart += (state, transportId, userMsg, fileId, data, result) =>
+                {
+                    if (answer)
+                    {
+                        master.EndFileStart(state, 0, 2 * chunk.Length, chunk);
+                    }
+                };
+                master.BeginFileProgress += (state, transportId, fileId, offset, totalSize, data, result) =>
+                {
+                    if (state != null)
+                    {
+                        master.EndFileProgress(state, offset, 2 * chunk.Length, chunk);
+                    }
+                    else if (result == ErrorCode.ERR_TIMEOUT)
+                    {
+                        timedOut.Set();
+                    }
+                };
+                master.BeginFileEnd += (state, transportId, fileId, data, result) => master.EndFileEnd(state, new byte[0]);
+                Assert.True(net.Connect());
+                MasterSlaveFactory.GetGlobalCounter().Reset();
+
+                Assert.Equal(ErrorCode.ERR_OK, net.Slave.GetFile(null, 1, new byte[0], 5000, (state, data, fileId, offset, totalSize, result) => { }));
+                Assert.True(MasterSlaveFactory.GetMasterCounter().BytesSent >= chunk.Length + 8);
+                Assert.True(MasterSlaveFactory.GetMasterCounter().BytesReceived < chunk.Length);
+
+                answer = false;
+                Assert.Equal(ErrorCode.ERR_TIMEOUT, net.Slave.GetFile(null, 1, new byte[0], 300, (state, data, fileId, offset, totalSize, result) => { }));
+                Assert.True(timedOut.WaitOne(Loopback.Wait));
+            }
+        }
     }
 }

@@ -214,9 +214,9 @@ namespace Torvano.MasterSlave.Statistics
 
         public void EndFileProgress(MasterServer.AsyncState state, int offset, int totalSize, byte[] data)
         {
-            // Counts the chunk plus 8 bytes, so a 1000-byte chunk adds 1008. This matches the
-            // figure used in m_MasterServer_BeginFileProgress.
-            m_StatisticsCounter.AddRecivedBytes(data.Length + 8);
+            // Counts the outgoing chunk plus 8 bytes as sent, so a 1000-byte chunk adds 1008. This
+            // matches the figure used in m_MasterServer_BeginFileProgress.
+            m_StatisticsCounter.AddSentBytes(data.Length + 8);
             m_MasterServer.EndFileProgress(state, offset, totalSize, data);
         }
 
@@ -520,8 +520,8 @@ namespace Torvano.MasterSlave.Statistics
         void m_MasterServer_BeginFileProgress(MasterServer.AsyncState state, int transportId, int fileId, int offset, int dataSize, byte[] data, ErrorCode result)
         {
             // Counts the chunk plus 8 bytes before handing it on, the same figure EndFileProgress
-            // uses.
-            m_StatisticsCounter.AddRecivedBytes(data.Length + 8);
+            // uses. A file timeout comes with no data and adds nothing.
+            m_StatisticsCounter.AddRecivedBytes(data != null ? data.Length + 8 : 0);
             if (this.BeginFileProgress != null)
                 this.BeginFileProgress(state, transportId, fileId, offset, dataSize, data, result);
         }
