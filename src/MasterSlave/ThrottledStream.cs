@@ -294,7 +294,12 @@ namespace MasterSlave
 				if (m_ThrottleTimer != null)
 					m_ThrottleTimer.Change(Timeout.Infinite, Timeout.Infinite);
 				if (m_Stream != null)
+				{
 				  m_Stream.Close();
+				  // Cleared as in ThrottledSocket: a pulse that a send finishing after Close has
+				  // scheduled then skips the write instead of throwing on the timer thread.
+				  m_Stream = null;
+				}
 			}
 		}
 
