@@ -1096,24 +1096,24 @@ namespace Torvano.Master
                     handshake.Socket.SendTimeout = -1;
                 }
 
-                EndPoint clis = null;
+                EndPoint client = null;
 				// The throttle is taken from the master as the slave connects.
 				if (handshake.UseSSL)
 				{
-					clis = new EndPoint(handshake.Stream, (int)transportID, handshake.RemoteEndPoint.Address, handshake.ProtocolOptions);
-					clis.ThrottledStream.ThrottleEnabled = m_ThrotteEnabled;
-					clis.ThrottledStream.SendBytesPerSecond = m_SendBytesPerSecond;
+					client = new EndPoint(handshake.Stream, (int)transportID, handshake.RemoteEndPoint.Address, handshake.ProtocolOptions);
+					client.ThrottledStream.ThrottleEnabled = m_ThrotteEnabled;
+					client.ThrottledStream.SendBytesPerSecond = m_SendBytesPerSecond;
 				}
 				else
 				{
-					clis = new EndPoint(handshake.Socket, (int)transportID, handshake.RemoteEndPoint.Address, handshake.ProtocolOptions);
-					clis.ThrottledSocket.ThrottleEnabled = m_ThrotteEnabled;
-					clis.ThrottledSocket.SendBytesPerSecond = m_SendBytesPerSecond;
+					client = new EndPoint(handshake.Socket, (int)transportID, handshake.RemoteEndPoint.Address, handshake.ProtocolOptions);
+					client.ThrottledSocket.ThrottleEnabled = m_ThrotteEnabled;
+					client.ThrottledSocket.SendBytesPerSecond = m_SendBytesPerSecond;
 				}
 
                 lock (m_ClientsSync)
                 {
-                    m_Clients[(int)transportID] = clis;
+                    m_Clients[(int)transportID] = client;
                 }
 
 				if (ClientConnected != null)
@@ -1123,7 +1123,7 @@ namespace Torvano.Master
 
 				lock (m_NewSocketsSync)
 				{
-					m_NewSockets.Add(clis);
+					m_NewSockets.Add(client);
 				}
 
 				m_NewSocketAddedEvent.Set();
@@ -1566,20 +1566,20 @@ namespace Torvano.Master
 				case (byte)MsgType.NODEMSG_DATA_REQUEST:
 					{
                         byte[] reply = null;
-                        MessageReceivedHandler synBuddy = null;
-                        BeginMessageReceivedHandler asyncBuddy = null;
+                        MessageReceivedHandler syncHandler = null;
+                        BeginMessageReceivedHandler asyncHandler = null;
 	                    MessageHandling msgHandling = m_MessageHandling;
 	                    switch (msgHandling)
 	                    {
 						    case MessageHandling.Synchronous:
-							    synBuddy = MessageReceived;
+							    syncHandler = MessageReceived;
 							    break;
 						    case MessageHandling.Asynchronous:
-							    asyncBuddy = BeginMessageReceived;
+							    asyncHandler = BeginMessageReceived;
 							    break;
 					    }
 
-                        if (synBuddy != null)
+                        if (syncHandler != null)
                         {
 		                    switch (m_ProcessMode)
 		                    {
@@ -1624,7 +1624,7 @@ namespace Torvano.Master
 								    break;
 						    }
                         }
-                        else if (asyncBuddy != null)
+                        else if (asyncHandler != null)
                         {
                             AsyncStateCompleteCallback onComplete = null;
 							
@@ -1665,7 +1665,7 @@ namespace Torvano.Master
                                 Interlocked.Increment(ref m_NumTasksDone);
                                 asyncState.Complete = onComplete ?? new AsyncStateCompleteCallback((r, d) => {
                                     EndMessageReceived(asyncState, r, d); });
-                                asyncBuddy(asyncState, msg.ID.Unique.TransportID, (int)msg.ID.UserMsg, msg.Data);
+                                asyncHandler(asyncState, msg.ID.Unique.TransportID, (int)msg.ID.UserMsg, msg.Data);
                             }
                             catch (Exception)
                             {

@@ -486,8 +486,8 @@ namespace Torvano.Slave
             {
                 case MessageHandling.Synchronous:
                     {
-                        MessageReceivedHandler synBuddy = MessageReceived;
-                        if (synBuddy == null)
+                        MessageReceivedHandler syncHandler = MessageReceived;
+                        if (syncHandler == null)
                         {
                             return;
                         }
@@ -496,7 +496,7 @@ namespace Torvano.Slave
                         int replyMsg = 0;
                         try
                         {
-                            reply = synBuddy(userMsg, ref replyMsg, data);
+                            reply = syncHandler(userMsg, ref replyMsg, data);
                         }
                         catch (Exception)
                         {
@@ -517,8 +517,8 @@ namespace Torvano.Slave
                     break;
                 case MessageHandling.Asynchronous:
                     {
-                        BeginMessageReceivedHandler asyncBuddy = BeginMessageReceived;
-                        if (asyncBuddy == null)
+                        BeginMessageReceivedHandler asyncHandler = BeginMessageReceived;
+                        if (asyncHandler == null)
                         {
                             return;
                         }
@@ -526,7 +526,7 @@ namespace Torvano.Slave
                         AsyncSlaveState asyncState = new AsyncSlaveState(this, msg.ID);
                         try
                         {
-                            asyncBuddy(asyncState, userMsg, data);
+                            asyncHandler(asyncState, userMsg, data);
                         }
                         catch (Exception)
                         {

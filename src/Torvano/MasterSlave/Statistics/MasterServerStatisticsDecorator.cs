@@ -365,40 +365,40 @@ namespace Torvano.MasterSlave.Statistics
             // Counts the request before the call, whatever the result turns out to be. The reply
             // is counted only when one comes back.
             m_StatisticsCounter.AddSentBytes(data.Length);
-            byte[] replay = m_MasterServer.SendMsg(transportId, msg, data, ref result);
+            byte[] reply = m_MasterServer.SendMsg(transportId, msg, data, ref result);
             // A null reply, for example on failure, adds nothing to the received total.
-            if (replay != null)
-                m_StatisticsCounter.AddRecivedBytes(replay.Length);
-            return replay;
+            if (reply != null)
+                m_StatisticsCounter.AddReceivedBytes(reply.Length);
+            return reply;
         }
 
         public byte[] SendMsg(int transportId, int msg, byte[] data, int timeout, ref ErrorCode result)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
             // Counted the same way as the overload without a timeout.
-            byte[] replay = m_MasterServer.SendMsg(transportId, msg, data, timeout, ref result);
-            if (replay != null)
-                m_StatisticsCounter.AddRecivedBytes(replay.Length);
-            return replay;
+            byte[] reply = m_MasterServer.SendMsg(transportId, msg, data, timeout, ref result);
+            if (reply != null)
+                m_StatisticsCounter.AddReceivedBytes(reply.Length);
+            return reply;
         }
 
         public byte[] SendMsg(int transportId, int msg, byte[] data, int timeout, ref int replyMsg, ref ErrorCode result)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
             // replyMsg is passed by reference through to the inner server.
-            byte[] replay = m_MasterServer.SendMsg(transportId, msg, data, timeout, ref replyMsg, ref result);
-            if (replay != null)
-                m_StatisticsCounter.AddRecivedBytes(replay.Length);
-            return replay;
+            byte[] reply = m_MasterServer.SendMsg(transportId, msg, data, timeout, ref replyMsg, ref result);
+            if (reply != null)
+                m_StatisticsCounter.AddReceivedBytes(reply.Length);
+            return reply;
         }
 
         public byte[] SendMsg(int transportId, int msg, byte[] data, ref int replyMsg, ref ErrorCode result)
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
-            byte[] replay = m_MasterServer.SendMsg(transportId, msg, data, ref replyMsg, ref result);
-            if (replay != null)
-                m_StatisticsCounter.AddRecivedBytes(replay.Length);
-            return replay;
+            byte[] reply = m_MasterServer.SendMsg(transportId, msg, data, ref replyMsg, ref result);
+            if (reply != null)
+                m_StatisticsCounter.AddReceivedBytes(reply.Length);
+            return reply;
         }
 
         public ErrorCode SendMsgAsync(object sender, int transportId, int msg, byte[] data, ref MsgID pmsgID)
@@ -521,7 +521,7 @@ namespace Torvano.MasterSlave.Statistics
         {
             // Counts the chunk plus 8 bytes before handing it on, the same figure EndFileProgress
             // uses. A file timeout comes with no data and adds nothing.
-            m_StatisticsCounter.AddRecivedBytes(data != null ? data.Length + 8 : 0);
+            m_StatisticsCounter.AddReceivedBytes(data != null ? data.Length + 8 : 0);
             if (this.BeginFileProgress != null)
                 this.BeginFileProgress(state, transportId, fileId, offset, dataSize, data, result);
         }
@@ -530,7 +530,7 @@ namespace Torvano.MasterSlave.Statistics
         {
             // Counts the payload even when nobody subscribes, so the statistics never depend on
             // the handler's presence.
-            m_StatisticsCounter.AddRecivedBytes(data.Length);
+            m_StatisticsCounter.AddReceivedBytes(data.Length);
             if (this.BeginMessageReceived != null)
                 this.BeginMessageReceived(state, transportId, userMsg, data);
         }
@@ -538,7 +538,7 @@ namespace Torvano.MasterSlave.Statistics
         void m_MasterServer_ResponseReceived(object state, int transportId, int msg, byte[] data, ErrorCode result)
         {
             // Counted before forwarding, whatever the result code carried with the response.
-            m_StatisticsCounter.AddRecivedBytes(data.Length);
+            m_StatisticsCounter.AddReceivedBytes(data.Length);
             if (this.ResponseReceived != null)
                 this.ResponseReceived(state, transportId, msg, data, result);
         }
@@ -550,13 +550,13 @@ namespace Torvano.MasterSlave.Statistics
         /// </summary>
         byte[] m_MasterServer_MessageReceived(int transportId, int userMsg, ref int replyMsg, byte[] data)
         {
-            m_StatisticsCounter.AddRecivedBytes(data.Length);
+            m_StatisticsCounter.AddReceivedBytes(data.Length);
             if (this.MessageReceived != null)
             {
-                var replayData = this.MessageReceived(transportId, userMsg, ref replyMsg, data);
-                if (replayData != null)
-                    m_StatisticsCounter.AddSentBytes(replayData.Length);
-                return replayData;
+                var replyData = this.MessageReceived(transportId, userMsg, ref replyMsg, data);
+                if (replyData != null)
+                    m_StatisticsCounter.AddSentBytes(replyData.Length);
+                return replyData;
             }
             return null;
         }

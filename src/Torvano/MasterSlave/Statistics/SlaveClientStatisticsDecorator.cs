@@ -187,7 +187,7 @@ namespace Torvano.MasterSlave.Statistics
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
             byte[] returnedData = m_SlaveClient.SendMsg(msg, data, timeout, ref result);
-            m_StatisticsCounter.AddRecivedBytes(returnedData != null ? returnedData.Length : 0);
+            m_StatisticsCounter.AddReceivedBytes(returnedData != null ? returnedData.Length : 0);
             return returnedData;
 
 
@@ -197,7 +197,7 @@ namespace Torvano.MasterSlave.Statistics
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
             byte[] returnedData = m_SlaveClient.SendMsg(msg, data, ref replyMsg, ref result);
-            m_StatisticsCounter.AddRecivedBytes(returnedData != null ? returnedData.Length : 0);
+            m_StatisticsCounter.AddReceivedBytes(returnedData != null ? returnedData.Length : 0);
             return returnedData;
         }
 
@@ -205,7 +205,7 @@ namespace Torvano.MasterSlave.Statistics
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
             byte[] returnedData = m_SlaveClient.SendMsg(msg, data, timeout, ref replyMsg, ref result);
-            m_StatisticsCounter.AddRecivedBytes(returnedData != null ? returnedData.Length : 0);
+            m_StatisticsCounter.AddReceivedBytes(returnedData != null ? returnedData.Length : 0);
             return returnedData;
         }
 
@@ -213,7 +213,7 @@ namespace Torvano.MasterSlave.Statistics
         {
             m_StatisticsCounter.AddSentBytes(data.Length);
             byte[] returnedData = m_SlaveClient.SendMsg(msg, data, ref result);
-            m_StatisticsCounter.AddRecivedBytes(returnedData != null ? returnedData.Length : 0);
+            m_StatisticsCounter.AddReceivedBytes(returnedData != null ? returnedData.Length : 0);
             return returnedData;
         }
 
@@ -349,7 +349,7 @@ namespace Torvano.MasterSlave.Statistics
         /// </summary>
         byte[] m_SlaveClient_MessageReceived(int userMsg, ref int replyMsg, byte[] data)
         {
-            m_StatisticsCounter.AddRecivedBytes(data.Length);
+            m_StatisticsCounter.AddReceivedBytes(data.Length);
 
             if(MessageReceived != null)
             {
@@ -367,7 +367,7 @@ namespace Torvano.MasterSlave.Statistics
 
         void m_SlaveClient_EventReceived(int userMsg, byte[] data)
         {
-            m_StatisticsCounter.AddRecivedBytes(data.Length);
+            m_StatisticsCounter.AddReceivedBytes(data.Length);
 
             if (EventReceived != null)
             {
@@ -379,7 +379,7 @@ namespace Torvano.MasterSlave.Statistics
 
         void m_SlaveClient_BeginMessageReceived(AsyncSlaveState state, int userMsg, byte[] data)
         {
-            m_StatisticsCounter.AddRecivedBytes(data.Length);
+            m_StatisticsCounter.AddReceivedBytes(data.Length);
 
             if (BeginMessageReceived != null)
             {

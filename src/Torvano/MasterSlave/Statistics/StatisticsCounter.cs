@@ -11,7 +11,7 @@ namespace Torvano.MasterSlave.Statistics
             m_BytesSent += bytesCount;
         }
 
-        internal void AddRecivedBytes(long bytesCount)
+        internal void AddReceivedBytes(long bytesCount)
         {
             m_BytesReceived += bytesCount;
         }
