@@ -281,8 +281,7 @@ namespace Torvano.Master
 
 		  public static int NextMsgSeq()
 		  {
-			  int msgSeq = Interlocked.Increment(ref m_GlobalMsgSeq);
-			  return msgSeq;
+			  return Interlocked.Increment(ref m_GlobalMsgSeq);
 		  }
 
       public bool AsyncSend
@@ -828,7 +827,7 @@ namespace Torvano.Master
                     valid = false;
                 }
 
-                Interlocked.Add(ref m_BytesReceived, (long)bytes);
+                Interlocked.Add(ref m_BytesReceived, bytes);
             }
             catch (SocketException)
             {
@@ -905,7 +904,7 @@ namespace Torvano.Master
 					valid = false;
 				}
 
-                Interlocked.Add(ref m_BytesReceived, (long)bytes);
+                Interlocked.Add(ref m_BytesReceived, bytes);
             }
             catch (Exception)
             {
@@ -1288,7 +1287,7 @@ namespace Torvano.Master
 				{
 					valid = false;
 				}
-				Interlocked.Add(ref m_BytesReceived, (long)bytes);
+				Interlocked.Add(ref m_BytesReceived, bytes);
 			}
 			catch (SocketException)
 			{
@@ -1405,7 +1404,7 @@ namespace Torvano.Master
 				{
 					valid = false;
 				}
-				Interlocked.Add(ref m_BytesReceived, (long)bytes);
+				Interlocked.Add(ref m_BytesReceived, bytes);
 			}
 			catch (System.IO.IOException)
 			{
@@ -1559,9 +1558,7 @@ namespace Torvano.Master
 
         private void ProcessMessage(Message msg)
         {
-			byte cmndMsg = msg.Type;
-
-			switch (cmndMsg)
+			switch (msg.Type)
 			{
 				case (byte)MsgType.NODEMSG_DATA_REQUEST:
 					{
@@ -2513,8 +2510,7 @@ namespace Torvano.Master
             }
 
             MsgSynchronizer syncObject = new MsgSynchronizer();
-            ManualResetEvent mre = new ManualResetEvent(false);
-            syncObject.CompletionEvent = mre;
+            syncObject.CompletionEvent = new ManualResetEvent(false);
             
             replyMsg = 0;
             byte[] tmpData = null;
@@ -2618,7 +2614,7 @@ namespace Torvano.Master
 
             uint msgSeq = (uint)NextMsgSeq();
 
-			byte[] buf = m_Protocol.ComposeMessage((byte)msgType, msg, data, client.GetOptions(), timeout, (ushort)transportId, (uint)msgSeq);
+			byte[] buf = m_Protocol.ComposeMessage((byte)msgType, msg, data, client.GetOptions(), timeout, (ushort)transportId, msgSeq);
 
             MsgID msgId = new MsgID();
             msgId.UserMsg = (uint)msg;
@@ -2722,7 +2718,7 @@ namespace Torvano.Master
                     }
                 }
 
-                Interlocked.Add(ref m_BytesSent, (long)buf.Length);
+                Interlocked.Add(ref m_BytesSent, buf.Length);
             }
             catch (SocketException)
             {
@@ -2956,7 +2952,7 @@ namespace Torvano.Master
 
         private ErrorCode PostMsg(MsgID msgId, byte[] data, MsgType msgType, ProtocolOptions options)
         {
-			byte[] r = m_Protocol.ComposeMessage((byte)msgType, (int)msgId.UserMsg, data, options, 0, (ushort)msgId.Unique.TransportID, (uint)msgId.Unique.MsgSeq);
+			byte[] r = m_Protocol.ComposeMessage((byte)msgType, (int)msgId.UserMsg, data, options, 0, msgId.Unique.TransportID, msgId.Unique.MsgSeq);
 
             bool valid = false;
 
@@ -2995,7 +2991,7 @@ namespace Torvano.Master
                     }
                 }
 
-                Interlocked.Add(ref m_BytesSent, (long)r.Length);
+                Interlocked.Add(ref m_BytesSent, r.Length);
                 valid = true;
             }
             catch (System.IO.IOException)

@@ -253,7 +253,7 @@ namespace Torvano.Slave
                 Buffer.BlockCopy(BitConverter.GetBytes(m_MagicNumber2), 0, handshake, 4, 4);
                 Encoding.ASCII.GetBytes(m_Group, 0, Math.Min(m_Group.Length, GROUP_SIZE), handshake, 12);
                 stream.Write(handshake, 0, handshake.Length);
-                Interlocked.Add(ref m_BytesSent, (long)handshake.Length);
+                Interlocked.Add(ref m_BytesSent, handshake.Length);
 
                 // The answer is the master's NodeID; a refused slave gets none, only the close.
                 byte[] nodeId = new byte[12];
@@ -264,7 +264,7 @@ namespace Torvano.Slave
                     bytes = stream.Read(nodeId, received, nodeId.Length - received);
                     received += bytes;
                 }
-                Interlocked.Add(ref m_BytesReceived, (long)received);
+                Interlocked.Add(ref m_BytesReceived, received);
 
                 if (received < nodeId.Length || SocketHelper.BytesToUInt32(nodeId, 0) != (uint)ErrorCode.ERR_OK)
                 {
@@ -403,7 +403,7 @@ namespace Torvano.Slave
                         break;
                     }
 
-                    Interlocked.Add(ref m_BytesReceived, (long)bytes);
+                    Interlocked.Add(ref m_BytesReceived, bytes);
                     m_LastNetActivity = DateTime.Now;
                     size += bytes;
 
@@ -820,7 +820,7 @@ namespace Torvano.Slave
                 return ErrorCode.ERR_NOTCONNECTED;
             }
 
-            Interlocked.Add(ref m_BytesSent, (long)frame.Length);
+            Interlocked.Add(ref m_BytesSent, frame.Length);
             m_LastNetActivity = DateTime.Now;
             return ErrorCode.ERR_OK;
         }
