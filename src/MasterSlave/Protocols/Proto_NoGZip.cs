@@ -43,7 +43,7 @@ namespace MasterSlave.Protocols
             invalidMessageParts = InvalidMessageParts.None;
 
             // Needs at least a full 24-byte header before it can read the length field.
-            while (start + 24 <= dataLength)
+            while (start + MsgHeader.SIZE <= dataLength)
             {
                 MsgHeader h = MsgHeader.FromBytes(data, start);
 
@@ -55,7 +55,7 @@ namespace MasterSlave.Protocols
                 }
 
                 // Length counts the header too, so a smaller value cannot be a frame.
-                if (h.Length < 24)
+                if (h.Length < MsgHeader.SIZE)
                 {
                     invalidMessageParts |= InvalidMessageParts.Length;
                     return false;
@@ -76,7 +76,7 @@ namespace MasterSlave.Protocols
                 {
                     // The checksum covers only the payload, from right after the header to
                     // h.Length.
-                    crc = CRC32.GetChecksum(data, start + 24, (int)h.Length - 24);
+                    crc = CRC32.GetChecksum(data, start + MsgHeader.SIZE, (int)h.Length - MsgHeader.SIZE);
 
                     if (crc != h.CRC)
                     {
@@ -99,8 +99,8 @@ namespace MasterSlave.Protocols
                 {
                     m.DueTime = DateTime.Now.AddSeconds(30);
                 }
-                m.Data = new byte[h.Length - 24];
-                Buffer.BlockCopy(data, start + 24, m.Data, 0, (int)(h.Length - 24));
+                m.Data = new byte[h.Length - MsgHeader.SIZE];
+                Buffer.BlockCopy(data, start + MsgHeader.SIZE, m.Data, 0, (int)(h.Length - MsgHeader.SIZE));
 
                 MsgID msgID = new MsgID();
 
@@ -130,7 +130,7 @@ namespace MasterSlave.Protocols
             h.Flags = 0;
             h.Flags |= (byte)MsgFlags.OldProtocolEmulation;
             h.UserMsg = (uint)msg;
-            h.Length = (uint)24; // sizeof(MsgHeader);
+            h.Length = MsgHeader.SIZE;
             if (data != null)
             {
                 h.Length += (uint)data.Length;
